@@ -16,6 +16,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.UI;
 
+[assembly: InternalsVisibleTo("Tests")]
 namespace InventoryControls;
 
 internal sealed class ActionBinding
@@ -154,6 +155,21 @@ internal sealed class ActionBinding
             ControllerButton.Start => pad.startButton, ControllerButton.Select => pad.selectButton, _ => null
         };
     }
+}
+internal enum ControllerButton
+{
+    None, South, East, West, North, DpadLeft, DpadRight, DpadUp, DpadDown, LeftShoulder, RightShoulder,
+    LeftTrigger, RightTrigger, LeftStick, RightStick, Start, Select
+}
+internal enum WheelBinding { None, Up, Down }
+[Flags]
+internal enum BindingSource { KeyboardMouse = 1, Controller = 2 }
+internal struct BindingSample
+{
+    internal BindingSource Connected, Pressed, Held;
+    internal bool WheelPulse;
+    // A wheel pulse counts as a press, so a wheel direction triggers like a key.
+    internal bool AnyPressed => Pressed != 0 || WheelPulse;
 }
 /// <summary>Visual selection marker: a configurable line around the selected slot.</summary>
 public sealed class HotbarHighlight : MaskableGraphic
@@ -631,4 +647,56 @@ internal sealed class InventoryCommands
         _target = item; _targetSlot = slot; _phase = Phase.Drawing; _deadline = now + Timeout;
         LastResult = "Selecting occupied slot " + (slot + 1);
     }
+}
+internal interface IInventoryView
+{
+    object? Identity { get; }
+    bool CanBrowse { get; }
+    bool CanAct { get; }
+    bool BrowsingGrip { get; }
+    int Held { get; }
+    bool HeldBusy { get; }
+    int HeldOrigin { get; }
+    bool CanStoreHeld { get; }
+    int Count { get; }
+    bool Available(int slot);
+    int ItemAt(int slot);
+    bool StoredAndSettled(int item);
+    bool Store(int slot);
+    bool Draw(int slot);
+    bool DropHeld(int item);
+}
+internal static class SlotPolicy
+{
+    internal static int Next(IInventoryView view, int cursor, int direction, int origin)
+    {
+        var count = view.Count;
+        // Without a cursor the search starts at the first slot going forward and the last going
+        // back; otherwise it wraps round to the cursor itself.
+        var start = cursor >= 0 ? cursor : direction > 0 ? -1 : count;
+        for (var step = 1; step <= count; step++)
+        {
+            var slot = ((start + direction * step) % count + count) % count;
+            if (view.Available(slot) && (view.ItemAt(slot) != 0 || slot == origin)) return slot;
+        }
+        return -1;
+    }
+    internal static int Ready(IInventoryView view, int item, int preferred)
+    {
+        // A stored item is ready only in its own slot, once settled.
+        for (var slot = 0; item != 0 && slot < view.Count; slot++)
+            if (view.Available(slot) && view.ItemAt(slot) == item) return view.StoredAndSettled(item) ? slot : -1;
+        if (Settled(view, preferred)) return preferred;
+        for (var slot = 0; slot < view.Count; slot++)
+            if (Settled(view, slot)) return slot;
+        return -1;
+    }
+    internal static int FirstFree(IInventoryView view)
+    {
+        for (var slot = 0; slot < view.Count; slot++)
+            if (view.Available(slot) && view.ItemAt(slot) == 0) return slot;
+        return -1;
+    }
+    private static bool Settled(IInventoryView view, int slot)
+        => view.Available(slot) && view.ItemAt(slot) is var item and not 0 && view.StoredAndSettled(item);
 }
