@@ -17,6 +17,7 @@ using UnityEngine.InputSystem.Controls;
 using UnityEngine.UI;
 
 [assembly: InternalsVisibleTo("Tests")]
+[assembly: InternalsVisibleTo("Host")]
 namespace InventoryControls;
 
 internal sealed class ActionBinding
@@ -647,6 +648,61 @@ internal sealed class InventoryCommands
         _target = item; _targetSlot = slot; _phase = Phase.Drawing; _deadline = now + Timeout;
         LastResult = "Selecting occupied slot " + (slot + 1);
     }
+}
+[BepInPlugin(Guid, Name, Version)]
+public sealed class InventoryControlsPlugin : BaseUnityPlugin
+{
+    internal const string Guid = "inventorycontrols", Name = "Inventory Controls", Version = "1.0.0";
+    // The inventory-upgrade plug-in, whose upgrade levels add slots beyond the first three.
+    internal const string UpgradeGuid = "inventoryupgrade";
+    internal readonly InventoryCommands Commands = new();
+    internal readonly GameInventoryView View = new();
+    private ActionBinding _next = null!, _previous = null!, _putAway = null!, _drop = null!;
+    private ActionBinding[] _slots = Array.Empty<ActionBinding>();
+    private ConfigEntry<bool> _upgrade = null!;
+    private string? _logged;
+
+    private void Awake()
+    {
+        _next = new ActionBinding(Config, "Next item", KeyCode.X, ControllerButton.DpadRight);
+        _previous = new ActionBinding(Config, "Previous item", KeyCode.Z, ControllerButton.DpadLeft);
+        _putAway = new ActionBinding(Config, "Put away", KeyCode.H, ControllerButton.DpadDown);
+        _drop = new ActionBinding(Config, "Drop item", KeyCode.G, ControllerButton.DpadUp);
+        _slots = Enumerable.Range(1, 9).Select(n => new ActionBinding(Config, "Slot " + n, KeyCode.Alpha0 + n, ControllerButton.None)).ToArray();
+        _upgrade = Config.Bind("Inventory", "Inventory upgrade", true, "Offer the slots that the inventory upgrade plug-in adds, when it is loaded.");
+    }
+
+    private void Update()
+    {
+        if (Inventory.instance == null) return;
+        View.Limit = InventoryCapacity.Limit(Chainloader.PluginInfos.ContainsKey(UpgradeGuid), _upgrade.Value, Player.local.inventoryUpgrade);
+        for (var slot = 0; slot < _slots.Length; slot++)
+            if (_slots[slot].Pressed()) Commands.SelectSlot(slot, Time.time);
+        var direction = _next.Pressed() ? 1 : _previous.Pressed() ? -1 : 0;
+        Commands.Tick(View, Time.time, direction, _putAway.Pressed(), _drop.Pressed() ? View.Held : 0);
+        if (Commands.LastResult != _logged) Logger.LogInfo(_logged = Commands.LastResult);
+    }
+}
+/// <summary>The game's local inventory, hand and menu state as InventoryCommands sees them.</summary>
+internal sealed class GameInventoryView : IInventoryView
+{
+    // How many of the game's slots are offered; the plug-in sets it from InventoryCapacity.
+    internal int Limit = 3;
+    public object? Identity => Inventory.instance;
+    public bool CanBrowse => Inventory.instance != null && InventoryUI.instance != null;
+    public bool CanAct => !Player.local.menuOpen;
+    public bool BrowsingGrip => Player.local.grabbing && Player.local.held != 0;
+    public int Held => Player.local.held;
+    public bool HeldBusy => Time.time < Player.local.heldReadyAt;
+    public int HeldOrigin => Player.local.heldOrigin;
+    public bool CanStoreHeld => Player.local.held != 0 && Player.local.heldIsItem;
+    public int Count => Math.Min(Inventory.instance?.items.Length ?? 0, Limit);
+    public bool Available(int slot) => slot >= 0 && slot < Count;
+    public int ItemAt(int slot) => Available(slot) ? Inventory.instance!.items[slot] : 0;
+    public bool StoredAndSettled(int item) => Inventory.instance?.Settled(item) == true;
+    public bool Store(int slot) => Available(slot) && Inventory.instance!.Store(slot);
+    public bool Draw(int slot) => Available(slot) && Inventory.instance!.Draw(slot);
+    public bool DropHeld(int item) => item == Held && Inventory.instance!.Drop();
 }
 internal interface IInventoryView
 {
