@@ -332,6 +332,97 @@ internal sealed class HotbarPresentation : IDisposable
     private HotbarHighlight? _highlight;
     private RectTransform? _highlightRect;
     private float _nativePadding;
+    private readonly ConfigEntry<bool> _pack;
+    private readonly ConfigEntry<float> _thickness;
+
+    internal HotbarPresentation(ConfigFile config)
+    {
+        _pack = config.Bind("Hotbar", "Pack occupied slots", false, "Gather the occupied slots around the selected one, with the empty ones outside.");
+        _thickness = config.Bind("Hotbar", "Highlight thickness", 4f, "Width of the line drawn around the selected slot.");
+    }
+
+    /// <summary>Orders the bar's first count spots around the main slot and highlights it.</summary>
+    internal void Refresh(InventoryUI ui, IInventoryView view, int main)
+    {
+        if (ui != _ui)
+        {
+            // A new bar: the old one gets its offsets and padding back, and this one is read anew.
+            Dispose();
+            _ui = ui; _nativePadding = _padding(ui); _childCount = -1;
+        }
+        if (_highlight == null)
+        {
+            _highlight = new GameObject("Hotbar highlight").AddComponent<HotbarHighlight>();
+            _highlight.transform.SetParent(ui.transform);
+            _highlightRect = _highlight.rectTransform;
+        }
+        var count = Math.Min(Math.Min(view.Count, _uiSpots(ui).Length), _spots.Length);
+        if (ui.transform.childCount != _childCount || count != _slotCount) Read(ui, count);
+        for (var index = 0; index < count; index++) _occupied[index] = view.ItemAt(index) != 0;
+        if (_pack.Value) HotbarLayout.PackedRanks(_occupied, count, main, _ranks);
+        else for (var index = 0; index < count; index++) _ranks[index] = HotbarLayout.Rank(index, main, count);
+        var slotX = _slotX(ui);
+        for (var index = 0; index < count; index++)
+        {
+            // Each spot moves to its rank's position on top of its base offset; its battery
+            // indicator moves with it.
+            var shift = slotX[_ranks[index]] - slotX[index];
+            if (shift == _ownOffsets[index]) continue;
+            _setOffset(_spots[index], _baseOffsets[index] + shift);
+            _ownOffsets[index] = shift;
+            var battery = _indices[index];
+            if (battery < 0) continue;
+            _batteries[battery].transform.localPosition += new Vector3(shift, 0) - _batteryOffsets[battery];
+            _batteryOffsets[battery] = new Vector3(shift, 0);
+        }
+        _highlight.enabled = main >= 0 && main < count;
+        if (!_highlight.enabled) return;
+        var selected = (RectTransform)_spots[main].transform;
+        _highlightRect!.localPosition = selected.localPosition;
+        _highlightRect.sizeDelta = selected.sizeDelta;
+        _highlight.Thickness = _thickness.Value;
+    }
+
+    private void Read(InventoryUI ui, int count)
+    {
+        RestoreOffsets();
+        var spots = _uiSpots(ui);
+        for (var index = 0; index < _spots.Length; index++)
+        {
+            _spots[index] = index < count ? spots[index] : null!;
+            _baseOffsets[index] = index < count ? _offset(spots[index]) : 0f;
+        }
+        _batteries = ui.GetComponentsInChildren<InventoryBattery>();
+        _batteryOffsets = new Vector3[_batteries.Length];
+        // The bar is measured at native padding, from the first spot's left edge to the last
+        // spot's right edge, and the padding is fitted to that width.
+        SetPadding(ui, _nativePadding);
+        _setup(ui);
+        if (count > 0)
+        {
+            ((RectTransform)spots[0].transform).GetWorldCorners(_corners);
+            var left = _corners[0].x;
+            ((RectTransform)spots[count - 1].transform).GetWorldCorners(_corners);
+            _fittedPadding = HotbarLayout.FitPadding(_nativePadding, _corners[2].x - left, count);
+            SetPadding(ui, _fittedPadding);
+            _setup(ui);
+        }
+        // Each battery indicator belongs to the spot it sits nearest to.
+        for (var index = 0; index < count; index++)
+        {
+            _positions[index] = spots[index].transform.localPosition.x;
+            _indices[index] = -1;
+        }
+        for (var battery = 0; battery < _batteries.Length; battery++)
+        {
+            var x = _batteries[battery].transform.localPosition.x;
+            var nearest = -1;
+            for (var index = 0; index < count; index++)
+                if (nearest < 0 || Mathf.Abs(_positions[index] - x) < Mathf.Abs(_positions[nearest] - x)) nearest = index;
+            if (nearest >= 0) _indices[nearest] = battery;
+        }
+        _childCount = ui.transform.childCount; _slotCount = count;
+    }
 
     private void SetPadding(InventoryUI ui, float value)
     {
@@ -661,6 +752,7 @@ public sealed class InventoryControlsPlugin : BaseUnityPlugin
     private ActionBinding[] _slots = Array.Empty<ActionBinding>();
     private ConfigEntry<bool> _upgrade = null!;
     private string? _logged;
+    private HotbarPresentation? _presentation;
 
     private void Awake()
     {
@@ -670,7 +762,10 @@ public sealed class InventoryControlsPlugin : BaseUnityPlugin
         _drop = new ActionBinding(Config, "Drop item", KeyCode.G, ControllerButton.DpadUp);
         _slots = Enumerable.Range(1, 9).Select(n => new ActionBinding(Config, "Slot " + n, KeyCode.Alpha0 + n, ControllerButton.None)).ToArray();
         _upgrade = Config.Bind("Inventory", "Inventory upgrade", true, "Offer the slots that the inventory upgrade plug-in adds, when it is loaded.");
+        _presentation = new HotbarPresentation(Config);
     }
+
+    private void OnDestroy() => _presentation?.Dispose();
 
     private void Update()
     {
@@ -681,6 +776,7 @@ public sealed class InventoryControlsPlugin : BaseUnityPlugin
         var direction = _next.Pressed() ? 1 : _previous.Pressed() ? -1 : 0;
         Commands.Tick(View, Time.time, direction, _putAway.Pressed(), _drop.Pressed() ? View.Held : 0);
         if (Commands.LastResult != _logged) Logger.LogInfo(_logged = Commands.LastResult);
+        if (InventoryUI.instance != null) _presentation?.Refresh(InventoryUI.instance, View, Commands.MainSlot);
     }
 }
 /// <summary>The game's local inventory, hand and menu state as InventoryCommands sees them.</summary>

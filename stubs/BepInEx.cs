@@ -64,7 +64,7 @@ namespace BepInEx.Logging
         public static TextWriter Output = Console.Out;
         private readonly string _name;
         public ManualLogSource(string sourceName) => _name = sourceName;
-        public void LogInfo(object data) => Output.WriteLine($"[Info : {_name}] {data}");
+        public void LogInfo(object? data) => Output.WriteLine($"[Info : {_name}] {data}");
     }
 }
 

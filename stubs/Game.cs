@@ -17,7 +17,10 @@ public sealed class InventorySpot : MonoBehaviour
     }
 }
 
-public sealed class InventoryBattery : MonoBehaviour { }
+public sealed class InventoryBattery : MonoBehaviour
+{
+    internal int spotIndex;
+}
 
 public sealed class InventoryUI : MonoBehaviour
 {
@@ -41,6 +44,27 @@ public sealed class InventoryUI : MonoBehaviour
             var spot = inventorySpots[index];
             spot.transform.localPosition = new Vector3(slotPositionsX[index] + spot.layoutOffsetX, spot.transform.localPosition.y);
         }
+        foreach (var battery in GetComponentsInChildren<InventoryBattery>())
+            battery.transform.localPosition = new Vector3(inventorySpots[battery.spotIndex].transform.localPosition.x, -40);
+    }
+
+    /// <summary>Shows a battery indicator beside a spot.</summary>
+    public void AddBattery(int spot)
+    {
+        var battery = new GameObject("Battery").AddComponent<InventoryBattery>();
+        battery.spotIndex = spot;
+        battery.transform.SetParent(transform);
+        LayoutSetup();
+    }
+
+    private void Update()
+    {
+        // The bar and its buttons are laid out anew only when the bindings that the buttons show
+        // differ from the last ones drawn.
+        var bindings = inventorySpots.Select((_, index) => "Alpha" + (index + 1)).ToArray();
+        if (bindings.SequenceEqual(previousBindings)) return;
+        previousBindings = bindings;
+        LayoutSetup();
     }
 }
 

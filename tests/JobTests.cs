@@ -98,4 +98,24 @@ public class JobTests
         Shows(output, "Putting held item away");
         Assert.DoesNotContain("Selecting occupied slot 2", output);
     }
+
+    [Fact]
+    public void SelectedSlotTakesTheCentrePackedSlotsGatherRoundItAndBatteriesFollow()
+    {
+        Shows(Run("slot:1=11 slot:3=13 battery:1\nX"), "selected=1 x=0,80,-80 batteries=0 ", "selected=3 x=80,-80,0 batteries=80 ");
+        Shows(Run("plugin:inventoryupgrade upgrade:2 spots:5 slot:1=11 slot:4=14", "[Hotbar]\nPack occupied slots = true"), "x=0,-80,160,80,-160 ");
+    }
+
+    [Fact]
+    public void WideBarGetsItsPaddingFitted()
+        => Shows(Run("plugin:inventoryupgrade upgrade:6 spots:9"), "x=-300,-225,-150,-75,0,75,150,225,300 ");
+
+    [Fact]
+    public void HighlightSitsOnTheSelectedSlotWithTheConfiguredThicknessAndHidesWithoutOne()
+        => Shows(Run("slot:3=13\n\nslot:3=0", "[Hotbar]\nHighlight thickness = 6"), "x=80,-80,0 batteries= highlight=0/60/6", "selected=none x=-80,0,80 batteries= highlight=none");
+
+    [Fact]
+    public void DestroyingThePluginPutsTheBarBack()
+        => Shows(Run("plugin:inventoryupgrade upgrade:6 spots:9 slot:1=11 battery:1\n\ndestroy\n"), "x=0,75,150,225,300,-300,-225,-150,-75 batteries=0 highlight=0/60/4",
+            "x=-320,-240,-160,-80,0,80,160,240,320 batteries=-320 highlight=none");
 }

@@ -55,6 +55,8 @@ public static class Host
                     case "grab": Player.local.grabbing = true; break;
                     case "menu": Player.local.menuOpen = value == "on"; break;
                     case "upgrade": Player.local.inventoryUpgrade = int.Parse(value); break;
+                    case "battery": InventoryUI.instance!.AddBattery(int.Parse(value) - 1); break;
+                    case "destroy": UnityEngine.Object.Destroy(plugin.gameObject); break;
                     case "plugin": Chainloader.PluginInfos[value] = new PluginInfo(); break;
                     case "wheel": scroll = value == "up" ? 1 : -1; break;
                     case "pad": held.Add((Gamepad.current ??= new Gamepad()).Button(value)); break;
@@ -69,8 +71,13 @@ public static class Host
                 Mouse.current.scroll.value = new Vector2(0, frame == 0 ? scroll : 0);
                 foreach (var behaviour in MonoBehaviour.all.ToArray())
                     if (behaviour.enabled && MonoBehaviour.all.Contains(behaviour)) behaviour.SendMessage("Update");
+                var spots = InventoryUI.instance!.GetComponentsInChildren<InventorySpot>();
+                var highlight = InventoryUI.instance.GetComponentsInChildren<HotbarHighlight>().FirstOrDefault();
                 var hotbar = $"slots={string.Join(",", Enumerable.Range(0, plugin.View.Count).Select(plugin.View.ItemAt))} " +
-                    $"hand={Player.local.held} selected={(plugin.Commands.MainSlot < 0 ? "none" : plugin.Commands.MainSlot + 1)}";
+                    $"hand={Player.local.held} selected={(plugin.Commands.MainSlot < 0 ? "none" : plugin.Commands.MainSlot + 1)} " +
+                    $"x={string.Join(",", spots.Take(plugin.View.Count).Select(spot => spot.transform.localPosition.x))} " +
+                    $"batteries={string.Join(",", InventoryUI.instance!.GetComponentsInChildren<InventoryBattery>().Select(battery => battery.transform.localPosition.x))} " +
+                    $"highlight={(highlight is { enabled: true } ? $"{highlight.rectTransform.localPosition.x}/{highlight.rectTransform.sizeDelta.x}/{highlight.Thickness}" : "none")}";
                 if (hotbar != shown) output.WriteLine(shown = hotbar);
             }
         }
