@@ -752,7 +752,7 @@ public sealed class InventoryControlsPlugin : BaseUnityPlugin
     private ActionBinding[] _slots = Array.Empty<ActionBinding>();
     private ConfigEntry<bool> _upgrade = null!;
     private string? _logged;
-    private HotbarPresentation? _presentation;
+    private HotbarPresentation _presentation = null!;
 
     private void Awake()
     {
@@ -765,7 +765,7 @@ public sealed class InventoryControlsPlugin : BaseUnityPlugin
         _presentation = new HotbarPresentation(Config);
     }
 
-    private void OnDestroy() => _presentation?.Dispose();
+    private void OnDestroy() => _presentation.Dispose();
 
     private void Update()
     {
@@ -776,7 +776,7 @@ public sealed class InventoryControlsPlugin : BaseUnityPlugin
         var direction = _next.Pressed() ? 1 : _previous.Pressed() ? -1 : 0;
         Commands.Tick(View, Time.time, direction, _putAway.Pressed(), _drop.Pressed() ? View.Held : 0);
         if (Commands.LastResult != _logged) Logger.LogInfo(_logged = Commands.LastResult);
-        if (InventoryUI.instance != null) _presentation?.Refresh(InventoryUI.instance, View, Commands.MainSlot);
+        if (InventoryUI.instance != null) _presentation.Refresh(InventoryUI.instance, View, Commands.MainSlot);
     }
 }
 /// <summary>The game's local inventory, hand and menu state as InventoryCommands sees them.</summary>
