@@ -22,7 +22,6 @@ namespace UnityEngine
 
     public class Object
     {
-        public string name = "";
         /// <summary>Destroys at once: children first, then each component, whose OnDestroy runs.</summary>
         public static void Destroy(Object target)
         {
@@ -43,11 +42,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new();
         public readonly Transform transform;
         // Every object gets a RectTransform, so UI objects and others need no separate case.
-        public GameObject(string name)
-        {
-            this.name = name;
-            transform = new RectTransform { gameObject = this };
-        }
+        public GameObject(string name) => transform = new RectTransform { gameObject = this };
         public Component AddComponent(Type type)
         {
             var component = (Component)Activator.CreateInstance(type);
