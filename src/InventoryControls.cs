@@ -122,13 +122,6 @@ internal sealed class ActionBinding
             case KeyCode.RightControl: name = "RightCtrl"; break;
             case KeyCode.LeftCommand or KeyCode.LeftWindows: name = "LeftMeta"; break;
             case KeyCode.RightCommand or KeyCode.RightWindows: name = "RightMeta"; break;
-            case KeyCode.KeypadPeriod: name = "NumpadPeriod"; break;
-            case KeyCode.KeypadDivide: name = "NumpadDivide"; break;
-            case KeyCode.KeypadMultiply: name = "NumpadMultiply"; break;
-            case KeyCode.KeypadMinus: name = "NumpadMinus"; break;
-            case KeyCode.KeypadPlus: name = "NumpadPlus"; break;
-            case KeyCode.RightAlt: break;
-            case KeyCode.LeftAlt: break;
         }
         // Parsing ignores case. A code with no matching Key yields null, so that binding never
         // fires.
