@@ -22,7 +22,7 @@ internal sealed class ActionBinding
     private readonly ConfigEntry<KeyCode> _keyboard;
     private readonly ConfigEntry<KeyCode> _keyModifier;
     private readonly ConfigEntry<KeyCode> _keyModifier2;
-    private readonly ConfigEntry<ControllerButton> _controller, _modifier;
+    private readonly ConfigEntry<ControllerButton> _controller, _controllerModifier;
     private readonly ConfigEntry<WheelBinding> _wheel;
     private KeyCode _mainKey;
     private KeyCode[] _modifiers = Array.Empty<KeyCode>();
@@ -38,7 +38,7 @@ internal sealed class ActionBinding
         _keyModifier = config.Bind(section, "Keyboard Modifier", migratedMods.Length > 0 ? migratedMods[0] : KeyCode.None, "Optional key that must also be held, for example LeftShift or LeftControl. None means no modifier.");
         _keyModifier2 = config.Bind(section, "Keyboard Modifier 2", migratedMods.Length > 1 ? migratedMods[1] : KeyCode.None, "Optional second modifier key for a three-key shortcut.");
         _controller = config.Bind(section, "Controller button", controller, "Choose a controller button. South = Xbox A / PlayStation Cross; East = B / Circle; West = X / Square; North = Y / Triangle. None disables it.");
-        _modifier = config.Bind(section, "Controller modifier", ControllerButton.None, "Optional controller button that must also be held.");
+        _controllerModifier = config.Bind(section, "Controller modifier", ControllerButton.None, "Optional controller button that must also be held.");
         _wheel = config.Bind(section, "Mouse wheel", WheelBinding.None, "Optional mouse-wheel direction. Does not require a keyboard shortcut.");
         CacheShortcut();
         // Only the keyboard entries are cached; controller and wheel values are read on every
@@ -81,7 +81,7 @@ internal sealed class ActionBinding
         {
             result.Connected |= BindingSource.Controller;
             // ControllerButton.None means no modifier is required.
-            var modifiersHeld = _modifier.Value == ControllerButton.None || PadButton(_modifier.Value)?.isPressed == true;
+            var modifiersHeld = _controllerModifier.Value == ControllerButton.None || PadButton(_controllerModifier.Value)?.isPressed == true;
             if (modifiersHeld && pad.wasPressedThisFrame) result.Pressed |= BindingSource.Controller;
             if (modifiersHeld && pad.isPressed) result.Held |= BindingSource.Controller;
         }
@@ -256,23 +256,23 @@ internal static class HotbarLayout
             }
         }
         var center = (count - 1) / 2;
-        // emptyBefore and emptyAfter count the occupied slots ranked below and above the main
-        // slot; with an even occupiedCount the extra one goes above.
-        var emptyBefore = (occupiedCount - 1) / 2;
-        var emptyAfter = occupiedCount - 1 - emptyBefore;
+        // occupiedBefore and occupiedAfter count the occupied slots ranked below and above the
+        // main slot; with an even occupiedCount the extra one goes above.
+        var occupiedBefore = (occupiedCount - 1) / 2;
+        var occupiedAfter = occupiedCount - 1 - occupiedBefore;
         var nearerOccupied = 0;
         for (var offset = 0; offset < count; offset++)
         {
             var slot = (main + offset) % count;
             if (!occupied[slot]) continue;
-            // Occupied slots are visited in wrap order from main. The first emptyAfter+1 (main
+            // Occupied slots are visited in wrap order from main. The first occupiedAfter+1 (main
             // included) take center and upward, and the rest wrap to just below center. Example:
             // count 9, occupied slots 1, 3, 4, 7, main 3: center is 4, slots 3, 4, 7 get ranks 4,
             // 5, 6, and slot 1 gets 3.
-            ranks[slot] = center + (nearerOccupied <= emptyAfter ? nearerOccupied : nearerOccupied - occupiedCount);
+            ranks[slot] = center + (nearerOccupied <= occupiedAfter ? nearerOccupied : nearerOccupied - occupiedCount);
             nearerOccupied++;
         }
-        var nearerEmpty = 0;
+        var emptyRank = 0;
         for (var offset = 0; offset < count; offset++)
         {
             var slot = (offset + main - center + count) % count;
@@ -280,8 +280,8 @@ internal static class HotbarLayout
             // Empty slots fill ranks from 0 upward and jump over the block held by occupied slots,
             // so the ranks form a permutation of 0..count-1. In the example above, slots 8, 0, 2
             // get 0, 1, 2 and slots 5, 6 get 7, 8.
-            if (nearerEmpty == center - emptyBefore) nearerEmpty = center + emptyAfter + 1;
-            ranks[slot] = nearerEmpty++;
+            if (emptyRank == center - occupiedBefore) emptyRank = center + occupiedAfter + 1;
+            ranks[slot] = emptyRank++;
         }
     }
 }
@@ -428,12 +428,12 @@ internal sealed class HotbarPresentation : IDisposable
     {
         for (var index = 0; index < _spots.Length; index++)
         {
-            var instance = _spots[index];
+            var spot = _spots[index];
             // The base offset is restored only if the spot still sits at base plus this class's
             // shift; a spot moved since keeps its position. Own offsets are cleared either way.
-            if (instance != null && _ownOffsets[index] != 0f &&
-                Mathf.Abs(_offset(instance) - (_baseOffsets[index] + _ownOffsets[index])) < 0.01f)
-                _setOffset(instance, _baseOffsets[index]);
+            if (spot != null && _ownOffsets[index] != 0f &&
+                Mathf.Abs(_offset(spot) - (_baseOffsets[index] + _ownOffsets[index])) < 0.01f)
+                _setOffset(spot, _baseOffsets[index]);
             _ownOffsets[index] = 0f;
         }
         for (var index = 0; index < _batteries.Length; index++)
